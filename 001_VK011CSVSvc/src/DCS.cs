@@ -130,11 +130,11 @@ namespace VK011CSVSvc
                     // The file name is built from the current day, e.g. VK011_20240105.csv for 5
                     // January 2024, so the first write after midnight starts a new file without a
                     // header.
-                    logFile = File.AppendText(LogPath + "\\VK011_" + DateTime.Now.Year.ToString("0000") + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".csv");
+                    logFile = File.AppendText(LogPath + Path.DirectorySeparatorChar + "VK011_" + DateTime.Now.Year.ToString("0000") + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".csv");
                 }
                 else
                 {
-                    logFile = File.AppendText(LogPath + "\\VK011.csv");
+                    logFile = File.AppendText(LogPath + Path.DirectorySeparatorChar + "VK011.csv");
                 }
 
                 // The header has five columns while each data row has six; the unit column has no
@@ -174,11 +174,11 @@ namespace VK011CSVSvc
                 {
                     // The date is read at write time, not from the record's timestamp, so a
                     // reading taken just before midnight can land in the next day's file.
-                    logFile = File.AppendText(LogPath + "\\VK011_" + DateTime.Now.Year.ToString("0000") + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".csv");
+                    logFile = File.AppendText(LogPath + Path.DirectorySeparatorChar + "VK011_" + DateTime.Now.Year.ToString("0000") + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".csv");
                 }
                 else
                 {
-                    logFile = File.AppendText(LogPath + "\\VK011.csv");
+                    logFile = File.AppendText(LogPath + Path.DirectorySeparatorChar + "VK011.csv");
                 }
 
                 // Timestamps and temperatures use the service account's current culture, so a
@@ -240,7 +240,7 @@ namespace VK011CSVSvc
             {
                 // LogPath is read in OnStart, so errors raised before that write relative to a
                 // null path and fall through to the Windows event log.
-                logFile = File.AppendText(LogPath + "\\VK011_ServiceLog.txt");
+                logFile = File.AppendText(LogPath + Path.DirectorySeparatorChar + "VK011_ServiceLog.txt");
                 logFile.WriteLine(message + " [" + type.ToString() + "]");
             }
             catch (Exception e)
