@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Xunit;
 
@@ -17,7 +16,7 @@ namespace VK011.Tests
                 run.StartDevice("QKits.com", "20,,22,23");
                 run.StartService();
                 run.WaitForLog("VK011_ServiceLog.txt", 60, "Are all sensors connected to the VK011? [Information]\nData collection timeout occured. [Error]\n");
-                Assert.Single(File.ReadAllLines(Path.Combine(run.Dir, string.Format("VK011_{0:yyyyMMdd}.csv", DateTime.Now))));
+                Assert.Single(File.ReadAllLines(Path.Combine(run.Dir, ServiceRun.DailyCsv)));
             }
         }
 
@@ -42,7 +41,7 @@ namespace VK011.Tests
             {
                 run.StartDevice("QKits.com", "20,21,22,23");
                 run.StartService();
-                run.WaitForLog(string.Format("VK011_{0:yyyyMMdd}.csv", DateTime.Now), 60, "\"DegC\"");
+                run.WaitForLog(ServiceRun.DailyCsv, 60, "\"DegC\"");
                 Assert.Equal(0, run.Stop());
                 Assert.Equal("", run.Errors.Trim());
             }

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Xunit;
 
@@ -10,7 +9,7 @@ namespace VK011.Tests
     public class LoggingTests
     {
         [Theory]
-        [InlineData("true", "VK011_{0:yyyyMMdd}.csv")]
+        [InlineData("true", null)]
         [InlineData("false", "VK011.csv")]
         public void EachSetBecomesARowInTheFile(string dailyFile, string name)
         {
@@ -18,7 +17,7 @@ namespace VK011.Tests
             {
                 run.StartDevice("QKits.com", "20.5,21,22.5,23", "19.5,20,21.5,22");
                 run.StartService();
-                string csv = run.WaitForLog(string.Format(name, DateTime.Now), 60, "\"19.5\",\"20\",\"21.5\",\"0\",\"DegC\"");
+                string csv = run.WaitForLog(name ?? ServiceRun.DailyCsv, 60, "\"19.5\",\"20\",\"21.5\",\"0\",\"DegC\"");
                 Assert.StartsWith("\"Timestamp\",\"Channel 1\",\"Channel 2\",\"Channel 3\",\"Channel 4\"\n\"", csv);
                 Assert.Contains("\",\"20.5\",\"21\",\"22.5\",\"0\",\"DegC\"\n", csv);
             }
@@ -37,7 +36,7 @@ namespace VK011.Tests
             {
                 run.StartDevice("QKits.com", "20,30,40,50");
                 run.StartService();
-                string csv = run.WaitForLog(string.Format("VK011_{0:yyyyMMdd}.csv", DateTime.Now), 60, row);
+                string csv = run.WaitForLog(ServiceRun.DailyCsv, 60, row);
                 Assert.DoesNotContain("\"30\"", csv);
                 Assert.DoesNotContain("\"50\"", csv);
             }

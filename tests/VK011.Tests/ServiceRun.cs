@@ -17,6 +17,10 @@ namespace VK011.Tests
     {
         public readonly string Dir = Directory.CreateTempSubdirectory("vk011").FullName;
         public string Port => Path.Combine(Dir, "port");
+        /// <summary>
+        /// Today's CSV when DailyFile is true.
+        /// </summary>
+        public static string DailyCsv => string.Format("VK011_{0:yyyyMMdd}.csv", DateTime.Now);
         private readonly StringBuilder errors = new StringBuilder();
         private Process socat, device, service;
 

@@ -17,7 +17,7 @@ namespace VK011.Tests
                 run.StartService();
                 string log = run.WaitForLog("VK011_ServiceLog.txt", 30, "Error initializing the serial port " + run.Port + ": ");
                 Assert.Contains("[Information]", log);
-                string csv = File.ReadAllText(Directory.GetFiles(run.Dir, "VK011_*.csv")[0]);
+                string csv = File.ReadAllText(Path.Combine(run.Dir, ServiceRun.DailyCsv));
                 Assert.Equal("\"Timestamp\",\"Channel 1\",\"Inside\",\"Channel 3\",\"Channel 4\"\n", csv);
                 Thread.Sleep(1000);
                 Assert.False(run.HasExited);
