@@ -2,8 +2,9 @@
 // Usage: VK011Device <device end> <readings file> [title]
 // It answers the menu commands one a line (? opens the menu, S steps to and answers the next option of the
 // current group, N moves to the next group, X runs). Running, it sends a clear-screen line, the title, then a set
-// of readings every sample period: one line of four degC values (empty: sensor not connected) of the readings
-// file a set, in turn. Lines end in CR LF and go out paced as a 9600-baud line sends them.
+// of readings every sample period: one line of four degC values (empty: sensor not connected; any other field
+// that is not a number goes out as it is) of the readings file a set, in turn. Lines end in CR LF and go out
+// paced as a 9600-baud line sends them.
 using System;
 using System.Globalization;
 using System.IO;
@@ -93,11 +94,15 @@ namespace VK011Device
                 string[] values = readings[set % readings.Length].Split(',');
                 for (int sensor = 0; sensor < 4 && sensor < values.Length; sensor++)
                 {
-                    if (values[sensor].Trim() != "")
+                    double value;
+                    if (double.TryParse(values[sensor], NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     {
-                        double value = double.Parse(values[sensor], CultureInfo.InvariantCulture);
                         Send(string.Format(CultureInfo.InvariantCulture, "Sensor {0},{1:0.0}", sensor + 1,
                             degF ? value * 9 / 5 + 32 : value));
+                    }
+                    else if (values[sensor].Trim() != "")
+                    {
+                        Send(string.Format("Sensor {0},{1}", sensor + 1, values[sensor].Trim()));
                     }
                 }
                 Thread.Sleep(period);
