@@ -287,7 +287,18 @@ namespace VK011Manager
                 if (!validated)
                 {
                     //see if the device talkng on this port is a valid VK011
-                    validated = TestVK11();
+                    try
+                    {
+                        validated = TestVK11();
+                    }
+                    catch (Exception ex)
+                    {
+                        if (errorHandler != null)
+                        {
+                            errorHandler(string.Format("Error reading the serial port {0}: {1}", portName, ex.Message), ex);
+                        }
+                        return;
+                    }
                     //if we were not validated by, we have a fault
                     fault = !validated;
                 }
@@ -295,52 +306,65 @@ namespace VK011Manager
                 //if we have not had a fault
                 if (!fault)
                 {
-                    //read a line of delieted ascii values
-                    string[] channels = ReadCleanLineDelimited(comPort).Split(delimiterChars);
-                    // ReadCleanLineDelimited has already removed tabs, so only commas split the
-                    // line. "Sensor 2,23.5" gives the label "Sensor 2" and the value "23.5". Lines
-                    // with any other label change nothing.
-                    switch (channels[0])
+                    try
                     {
-                        case "Sensor 1":
+                        //read a line of delieted ascii values
+                        string[] channels = ReadCleanLineDelimited(comPort).Split(delimiterChars);
+                        // ReadCleanLineDelimited has already removed tabs, so only commas split the
+                        // line. "Sensor 2,23.5" gives the label "Sensor 2" and the value "23.5". Lines
+                        // with any other label change nothing.
+                        switch (channels[0])
+                        {
+                            case "Sensor 1":
                             
-                            if (receiveTimer != null)
-                            {
-                                // Only a Sensor 1 line arms the timeout. If the rest of the
-                                // selected channels do not arrive within ten seconds of it,
-                                // timedOut reports an error.
-                                receiveTimer.Change(VK011Manager.timerTimeout, VK011Manager.timerTimeout);
-                            }
-                            if (collectChannel1)
-                            {
-                                // Parsing with en-US culture reads '.' as the decimal point
-                                // whatever the machine's locale is. The float result is widened
-                                // into the double field.
-                                vks11Data.channel1Temperature = float.Parse(channels[1], culture);
-                                channel1Collected = true;
-                            }
-                            break;
-                        case "Sensor 2":
-                            if (collectChannel2)
-                            {
-                                vks11Data.channel2Temperature = float.Parse(channels[1], culture);
-                                channel2Collected = true;
-                            }
-                            break;
-                        case "Sensor 3":
-                            if (collectChannel3)
-                            {
-                                vks11Data.channel3Temperature = float.Parse(channels[1], culture);
-                                channel3Collected = true;
-                            }
-                            break;
-                        case "Sensor 4":
-                            if (collectChannel4)
-                            {
-                                vks11Data.channel4Temperature = float.Parse(channels[1], culture);
-                                channel4Collected = true;
-                            }
-                            break;
+                                if (receiveTimer != null)
+                                {
+                                    // Only a Sensor 1 line arms the timeout. If the rest of the
+                                    // selected channels do not arrive within ten seconds of it,
+                                    // timedOut reports an error.
+                                    receiveTimer.Change(VK011Manager.timerTimeout, VK011Manager.timerTimeout);
+                                }
+                                if (collectChannel1)
+                                {
+                                    // Parsing with en-US culture reads '.' as the decimal point
+                                    // whatever the machine's locale is. The float result is widened
+                                    // into the double field.
+                                    vks11Data.channel1Temperature = float.Parse(channels[1], culture);
+                                    channel1Collected = true;
+                                }
+                                break;
+                            case "Sensor 2":
+                                if (collectChannel2)
+                                {
+                                    vks11Data.channel2Temperature = float.Parse(channels[1], culture);
+                                    channel2Collected = true;
+                                }
+                                break;
+                            case "Sensor 3":
+                                if (collectChannel3)
+                                {
+                                    vks11Data.channel3Temperature = float.Parse(channels[1], culture);
+                                    channel3Collected = true;
+                                }
+                                break;
+                            case "Sensor 4":
+                                if (collectChannel4)
+                                {
+                                    vks11Data.channel4Temperature = float.Parse(channels[1], culture);
+                                    channel4Collected = true;
+                                }
+                                break;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A read timeout, a line without a value or a value that is not a number is
+                        // reported, and the next data event reads on.
+                        if (errorHandler != null)
+                        {
+                            errorHandler(string.Format("Error reading the serial port {0}: {1}", portName, ex.Message), ex);
+                        }
+                        return;
                     }
 
                     // A set is complete only when every selected channel has a reading since the

@@ -21,6 +21,19 @@ namespace VK011.Tests
         }
 
         [Fact]
+        public void ReadingThatIsNoNumberIsLoggedAndTheNextSetBecomesARow()
+        {
+            using (ServiceRun run = new ServiceRun())
+            {
+                run.StartDevice("QKits.com", "20,Err,22,23", "20,21,22,23");
+                run.StartService();
+                run.WaitForLog(ServiceRun.DailyCsv, 60, "\"20\",\"21\",\"22\",\"23\",\"DegC\"");
+                Assert.Contains("Error reading the serial port " + run.Port + ": The input string 'Err' was not in a correct format. [Information]",
+                    File.ReadAllText(Path.Combine(run.Dir, "VK011_ServiceLog.txt")));
+            }
+        }
+
+        [Fact]
         public void UnrecognisedDeviceStopsTheServicePastTheErrorLimit()
         {
             using (ServiceRun run = new ServiceRun())
