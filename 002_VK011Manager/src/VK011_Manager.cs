@@ -31,7 +31,7 @@ namespace VK011Manager
     {
         //user configurable variables
         private string portName = "COM1";
-        private int baudRate = 9800;
+        private int baudRate = 9600;
         private int dataBits = 8;
         private StopBits stopBits = StopBits.One;
         private Parity parity = Parity.None;
@@ -247,15 +247,18 @@ namespace VK011Manager
                 //send the run command
                 comPort.WriteLine("X");
                 Thread.Sleep(COMMANDWAIT);
-                //allow the event handler to respond to data
-                suspended = false;
-                initialized = true;
                 // Create the timer disarmed, with due time and period of -1. It stays idle until
                 // the first Sensor 1 line.
                 receiveTimer = new Timer(new TimerCallback(timedOut), null, -1, -1);
+                //allow the event handler to respond to data
+                suspended = false;
+                initialized = true;
             }
             catch (Exception e)
             {
+                // Leave the port closed and without the handler, so that a retry can set it up again.
+                comPort.DataReceived -= new SerialDataReceivedEventHandler(PortDataReceived);
+                comPort.Close();
                 if (errorHandler != null)
                 {
                     errorHandler(string.Format("Error initializing the serial port {0}: {1}\n",portName,e.Message), e);
@@ -271,7 +274,10 @@ namespace VK011Manager
         public void CleaupVK011()
         {
             comPort.Close();
-            receiveTimer.Dispose();
+            if (receiveTimer != null)
+            {
+                receiveTimer.Dispose();
+            }
         }
 
 
@@ -400,7 +406,10 @@ namespace VK011Manager
                 {
                     // Each data event that arrives while the title has not matched raises this
                     // error.
-                    errorHandler("The VK011 was not recognized.", new Exception("VK011 not connected."));
+                    if (errorHandler != null)
+                    {
+                        errorHandler("The VK011 was not recognized.", new Exception("VK011 not connected."));
+                    }
                 }
             }
         }

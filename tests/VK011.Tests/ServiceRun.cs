@@ -50,14 +50,17 @@ namespace VK011.Tests
         }
 
         /// <summary>
-        /// Makes the pty pair at Port and starts the device with the readings, one set a line.
+        /// Makes the pty pair at Port and starts the device with the readings, one set a line; no title starts no device.
         /// </summary>
         public void StartDevice(string title, params string[] readings)
         {
             File.WriteAllLines(Path.Combine(Dir, "readings.txt"), readings);
             socat = Process.Start("socat", "pty,raw,echo=0,link=" + Port + " pty,raw,echo=0,link=" + Port + ".device");
             Until(() => File.Exists(Port) && File.Exists(Port + ".device"), 10);
-            device = Process.Start("dotnet", Path.Combine(Dir, "VK011Device.dll") + " " + Port + ".device " + Path.Combine(Dir, "readings.txt") + " " + title);
+            if (title != null)
+            {
+                device = Process.Start("dotnet", Path.Combine(Dir, "VK011Device.dll") + " " + Port + ".device " + Path.Combine(Dir, "readings.txt") + " " + title);
+            }
         }
 
         public void StartService()
@@ -70,6 +73,8 @@ namespace VK011.Tests
         }
 
         public bool HasExited => service.HasExited;
+
+        public int Id => service.Id;
 
         public string Errors
         {

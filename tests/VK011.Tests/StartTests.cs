@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -21,6 +22,21 @@ namespace VK011.Tests
                 Assert.Equal("\"Timestamp\",\"Channel 1\",\"Inside\",\"Channel 3\",\"Channel 4\"\n", csv);
                 Thread.Sleep(1000);
                 Assert.False(run.HasExited);
+            }
+        }
+
+        [Fact]
+        public void DeviceThatDoesNotAnswerLeavesThePortFreeAndTheServiceStops()
+        {
+            using (ServiceRun run = new ServiceRun())
+            {
+                run.StartDevice(null);
+                run.StartService();
+                run.WaitForLog("VK011_ServiceLog.txt", 30, "Error initializing the serial port " + run.Port + ": The operation has timed out.");
+                string pty = new FileInfo(run.Port).LinkTarget;
+                Assert.DoesNotContain(pty, Directory.GetFiles("/proc/" + run.Id + "/fd").Select(fd => new FileInfo(fd).LinkTarget));
+                Assert.Equal(0, run.Stop());
+                Assert.Equal("", run.Errors.Trim());
             }
         }
 
