@@ -6,7 +6,7 @@ set -e
 readings=$(realpath "$1")
 cd "$(dirname "$0")/.."
 dotnet build VK011.slnx -nologo -v q -clp:ErrorsOnly
-svc=001_VK011CSVSvc/bin/Debug/net10.0
+svc=VK011CSVSvc/bin/Debug/net10.0
 dev=stubs/VK011Device/bin/Debug/net10.0
 port=$(sed -n 's|.*key="PortName" value="\([^"]*\)".*|\1|p' $svc/VK011CSVSvc.dll.config)
 mkdir -p "$(dirname "$port")"
