@@ -247,9 +247,9 @@ namespace VK011Manager
                 //send the run command
                 comPort.WriteLine("X");
                 Thread.Sleep(COMMANDWAIT);
-                // Create the timer disarmed, with due time and period of -1. It stays idle until
+                // Create the timer disarmed, with due time and period Timeout.Infinite. It stays idle until
                 // the first Sensor 1 line.
-                receiveTimer = new Timer(new TimerCallback(timedOut), null, -1, -1);
+                receiveTimer = new Timer(new TimerCallback(timedOut), null, Timeout.Infinite, Timeout.Infinite);
                 //allow the event handler to respond to data
                 suspended = false;
                 initialized = true;
@@ -384,7 +384,7 @@ namespace VK011Manager
                     {
                         // Once the set is complete, disarm the timeout so no error fires between
                         // sets. The next Sensor 1 line arms it again.
-                        receiveTimer.Change(-1, -1);
+                        receiveTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         vks11Data.temperatureUnit = temperatureUnit;
                         vks11Data.timestamp = DateTime.Now;
                         // TempRecord is a struct, so the callback receives a copy, and the resets
@@ -418,7 +418,7 @@ namespace VK011Manager
         {
             // This runs on a thread-pool thread. It disarms the timer so the error is reported
             // once per missed set, until a Sensor 1 line arms the timer again.
-            receiveTimer.Change(-1, -1);
+            receiveTimer.Change(Timeout.Infinite, Timeout.Infinite);
             if (errorHandler != null)
             {
                 errorHandler("Are all sensors connected to the VK011?", new TimeoutException("Data collection timeout occured."));
