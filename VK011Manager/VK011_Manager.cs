@@ -61,7 +61,7 @@ namespace VK011Manager
 
         private TemperatureDataHandler callbackHandler = null; //delegate for handler to be called when temperature data is collected
         private ErrorHandler errorHandler = null; //delegate for handler to be called when an error occurs
-        TempRecord vks11Data = new TempRecord();
+        TempRecord vk011Data = new TempRecord();
         /// <summary>
         /// Delay in milliseconds after each command sent to the device.
         /// </summary>
@@ -295,7 +295,7 @@ namespace VK011Manager
                     //see if the device talkng on this port is a valid VK011
                     try
                     {
-                        validated = TestVK11();
+                        validated = TestVK011();
                     }
                     catch (Exception ex)
                     {
@@ -335,28 +335,28 @@ namespace VK011Manager
                                     // Parsing with en-US culture reads '.' as the decimal point
                                     // whatever the machine's locale is. The float result is widened
                                     // into the double field.
-                                    vks11Data.channel1Temperature = float.Parse(channels[1], culture);
+                                    vk011Data.channel1Temperature = float.Parse(channels[1], culture);
                                     channel1Collected = true;
                                 }
                                 break;
                             case "Sensor 2":
                                 if (collectChannel2)
                                 {
-                                    vks11Data.channel2Temperature = float.Parse(channels[1], culture);
+                                    vk011Data.channel2Temperature = float.Parse(channels[1], culture);
                                     channel2Collected = true;
                                 }
                                 break;
                             case "Sensor 3":
                                 if (collectChannel3)
                                 {
-                                    vks11Data.channel3Temperature = float.Parse(channels[1], culture);
+                                    vk011Data.channel3Temperature = float.Parse(channels[1], culture);
                                     channel3Collected = true;
                                 }
                                 break;
                             case "Sensor 4":
                                 if (collectChannel4)
                                 {
-                                    vks11Data.channel4Temperature = float.Parse(channels[1], culture);
+                                    vk011Data.channel4Temperature = float.Parse(channels[1], culture);
                                     channel4Collected = true;
                                 }
                                 break;
@@ -385,17 +385,17 @@ namespace VK011Manager
                         // Once the set is complete, disarm the timeout so no error fires between
                         // sets. The next Sensor 1 line arms it again.
                         receiveTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                        vks11Data.temperatureUnit = temperatureUnit;
-                        vks11Data.timestamp = DateTime.Now;
+                        vk011Data.temperatureUnit = temperatureUnit;
+                        vk011Data.timestamp = DateTime.Now;
                         // TempRecord is a struct, so the callback receives a copy, and the resets
                         // below do not change the record it was given.
-                        callbackHandler(vks11Data);
+                        callbackHandler(vk011Data);
                         // Clear the values and flags so the next set starts empty. Unselected
                         // channels are always reported as 0.
-                        vks11Data.channel1Temperature = 0;
-                        vks11Data.channel2Temperature = 0;
-                        vks11Data.channel3Temperature = 0;
-                        vks11Data.channel4Temperature = 0;
+                        vk011Data.channel1Temperature = 0;
+                        vk011Data.channel2Temperature = 0;
+                        vk011Data.channel3Temperature = 0;
+                        vk011Data.channel4Temperature = 0;
                         channel1Collected = false;
                         channel2Collected = false;
                         channel3Collected = false;
@@ -568,7 +568,7 @@ namespace VK011Manager
         /**
         *   This method tests the recieved string for the title of the VK011 device
         */
-        private bool TestVK11()
+        private bool TestVK011()
         {
             return ReadCleanLine(comPort).Equals("QKits.com");
         }
