@@ -227,7 +227,6 @@ namespace VK011CSVSvc
             // error with ERRORLIMIT at 10: counts 0 through 10 pass, 11 exceeds it.
             if (errorCount++ > ERRORLIMIT)
             {
-                // Compare ERRORLIMIT constant.
                 WriteToApplicationLog("Too many errors. Shutting down service.", EventLogEntryType.Error);
                 Stop();
             }
