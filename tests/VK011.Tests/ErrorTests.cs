@@ -4,7 +4,7 @@ using Xunit;
 namespace VK011.Tests
 {
     /// <summary>
-    /// The error jobs against the stand-in device, read in the service log, and the stop.
+    /// The error paths against the stand-in device, read in the service log, and the stop.
     /// </summary>
     public class ErrorTests
     {
